@@ -54,8 +54,9 @@ internal sealed class Board
 
     public Board OwnControls() => Fill(700, 600, 160, 50, Control).Fill(918, 600, 160, 50, Control);
 
-    /// <summary>A seat's badge at the settlement: the finish badge, or the silver one over a revealed pile.</summary>
-    public Board Badge(Seat seat, int? pile = null)
+    /// <summary>A seat's badge at the settlement: the finish badge, or the silver one over a revealed
+    /// pile as long as that many cards lie.</summary>
+    public Board Badge(Seat seat, double? pile = null)
     {
         var (x, y) = seat switch
         {
@@ -63,7 +64,7 @@ internal sealed class Board
             Seat.LowerRight => (1687, 502), Seat.UpperRight => (1687, 211), _ => (924, 55),
         };
         Fill(x, y, 49, 96, pile is null ? Finish : Silver);
-        if (pile is not { } cards) return this;
+        if (pile is not (> 0 and var cards)) return this;
         var (row, anchor, direction) = seat switch
         {
             Seat.UpperLeft => (222, 268, 1), Seat.LowerLeft => (513, 268, 1),
