@@ -9,7 +9,7 @@ namespace PaiJuDaShi.Windows;
 
 public partial class OverlayWindow
 {
-    private static readonly Seat[] Order = [Seat.Right, Seat.South, Seat.Left, Seat.Chief, Seat.NextRight, Seat.Opposite];
+    private static readonly Seat[] Order = [Seat.LowerRight, Seat.Own, Seat.LowerLeft, Seat.UpperLeft, Seat.UpperRight, Seat.Opposite];
     private static readonly Brush Subtle = MakeBrush(198, 195, 217);
     private static readonly Brush Green = MakeBrush(128, 236, 182);
 

@@ -11,6 +11,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using ID3D11Texture2D = Vortice.Direct3D11.ID3D11Texture2D;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace PaiJuDaShi.Windows;
 
