@@ -20,11 +20,12 @@ internal sealed class AccountApiException(string message, bool unauthorized = fa
 internal sealed class AccountClient(HttpClient http)
 {
     /// <summary>
-    /// Redirects are not followed, so a 3xx reply fails as not successful.
+    /// Redirects are not followed, so a 3xx reply fails as not successful. The setting
+    /// PAIJUDASHI_ACCOUNT_URL points it at another server, such as the stand-in in stubs/AccountServer.
     /// </summary>
     public static AccountClient Production { get; } = new(new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
     {
-        BaseAddress = new Uri("https://account.example/mobileapi/"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("PAIJUDASHI_ACCOUNT_URL") ?? "https://account.example/mobileapi/"),
         Timeout = TimeSpan.FromSeconds(15)
     });
 
