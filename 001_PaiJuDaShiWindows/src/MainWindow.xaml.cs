@@ -31,7 +31,7 @@ internal partial class MainWindow
         Loaded += async (_, _) => {
             Plans.ItemsSource = await Call(_client.PlansAsync);
             await LoadMembershipAsync();
-            // An order paid for while the program was closed is still waited for.
+            // An order left pending at the last start is waited for again.
             if (_store.Pending is { } order) await WaitForPaymentAsync(order);
         };
         Closed += (_, _) => _overlay?.Close();
@@ -74,7 +74,6 @@ internal partial class MainWindow
         _store.Set(session);
         ShowAccount();
         await LoadMembershipAsync();
-        if (_store.Pending is { } order) await WaitForPaymentAsync(order);
     }
 
     private async void LogoutClick(object sender, RoutedEventArgs e) {
@@ -131,24 +130,24 @@ internal partial class MainWindow
 
     private void StartClick(object sender, RoutedEventArgs e) {
         // Tracking is for members only.
-        if (_membership is not { Active: true }) { Status.Text = "开通会员后才能记牌"; return; }
-        if (!WindowCapture.IsSupported) { Status.Text = "此系统不支持窗口采集"; return; }
-        if (GameWindows.SelectedItem is not WindowChoice choice || Variants.SelectedItem is not Variant variant) { Status.Text = "请选择游戏窗口和玩法"; return; }
+        if (_membership is not { Active: true }) { TrackStatus.Text = "开通会员后才能记牌"; return; }
+        if (!WindowCapture.IsSupported) { TrackStatus.Text = "此系统不支持窗口采集"; return; }
+        if (GameWindows.SelectedItem is not WindowChoice choice || Variants.SelectedItem is not Variant variant) { TrackStatus.Text = "请选择游戏窗口和玩法"; return; }
         _overlay?.Close();
         WindowCapture capture;
         try { capture = new WindowCapture(choice, variant); }
-        catch (Exception error) { Status.Text = error.Message; return; }
+        catch (Exception error) { TrackStatus.Text = error.Message; return; }
         var overlay = new OverlayWindow();
         overlay.Render(capture.Initial);
         capture.Updated += (_, update) => Dispatcher.InvokeAsync(() => {
             overlay.Render(update.State);
-            Status.Text = update.HasTable ? "记牌中" : "未看到牌桌";
+            TrackStatus.Text = update.HasTable ? "记牌中" : "未看到牌桌";
         });
-        capture.Ended += (_, message) => Dispatcher.InvokeAsync(() => { Status.Text = message; overlay.Close(); });
+        capture.Ended += (_, message) => Dispatcher.InvokeAsync(() => { TrackStatus.Text = message; overlay.Close(); });
         overlay.Closed += (_, _) => { capture.Dispose(); if (_overlay == overlay) _overlay = null; };
         _overlay = overlay;
         overlay.Show();
-        Status.Text = "记牌中";
+        TrackStatus.Text = "记牌中";
         capture.Start();
     }
 }
