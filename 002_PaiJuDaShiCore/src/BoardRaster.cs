@@ -10,17 +10,24 @@ internal sealed class BoardRaster
     public const int Height = 1000;
 
     private readonly PixelFrame _frame;
+    /// <summary>The felt among a coarse grid over the board, every 100 px.</summary>
+    private readonly Pixel[] _felt;
+    private const int GridSize = 18 * 10;
 
-    private BoardRaster(PixelFrame frame) => _frame = frame;
+    private BoardRaster(PixelFrame frame)
+    {
+        _frame = frame;
+        _felt = [.. from y in Enumerable.Range(0, 10) from x in Enumerable.Range(0, 18)
+            select this[50 + x * 100, 50 + y * 100] into pixel where pixel.Felt select pixel];
+    }
 
-    /// <summary>The frame as a board, or null when it shows no table: at least half of a coarse
-    /// grid over the board must be felt.</summary>
+    /// <summary>The frame as a board, or null when it shows no table: at least half of the grid
+    /// must be felt.</summary>
     public static BoardRaster? From(PixelFrame frame)
     {
         if (frame.Width <= 0 || frame.Height <= 0) return null;
         var raster = new BoardRaster(frame);
-        var grid = raster.Grid().ToArray();
-        return grid.Count(pixel => pixel.Felt) * 2 >= grid.Length ? raster : null;
+        return raster._felt.Length * 2 >= GridSize ? raster : null;
     }
 
     /// <summary>The pixel at board coordinates; places off the board read its nearest edge.</summary>
@@ -38,10 +45,7 @@ internal sealed class BoardRaster
     public bool SmallSource => _frame.Width < Width || _frame.Height < Height;
 
     /// <summary>A dialog darkens the whole board: the felt is half as bright as it is in play.</summary>
-    public bool Dimmed
-    {
-        get => Grid().Where(pixel => pixel.Felt).Average(pixel => pixel.G) < 70;
-    }
+    public bool Dimmed => _felt.Average(pixel => pixel.G) < 70;
 
     /// <summary>The opening banner across the middle of the board, which shows while cards are
     /// exchanged.</summary>
@@ -52,9 +56,6 @@ internal sealed class BoardRaster
         Share(710, 850, 625, pixel => pixel.Control) >= 0.7 && Share(928, 1068, 625, pixel => pixel.Control) >= 0.7;
 
     public static int Round(double value) => (int)Math.Round(value, MidpointRounding.AwayFromZero);
-
-    private IEnumerable<Pixel> Grid() =>
-        from y in Enumerable.Range(0, 10) from x in Enumerable.Range(0, 18) select this[50 + x * 100, 50 + y * 100];
 
     private double Share(int left, int right, int y, Func<Pixel, bool> rule)
     {

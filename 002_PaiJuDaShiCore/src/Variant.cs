@@ -12,11 +12,12 @@ public sealed record Variant(string Name, int Decks, int Eagles)
 
     private static readonly string[] DeckRanks =
         ["大王", "小王", "2", "A", "K", "Q", "J", "10", "9", "8", "7", "6", "5", "4", "3"];
+    private static readonly string[] EagleRanks = ["鹰", .. DeckRanks];
 
     public int Total => Decks * 54 + Eagles;
 
     /// <summary>Highest first; 鹰 leads where the variant has eagles.</summary>
-    public IReadOnlyList<string> Ranks => Eagles > 0 ? ["鹰", .. DeckRanks] : DeckRanks;
+    public IReadOnlyList<string> Ranks => Eagles > 0 ? EagleRanks : DeckRanks;
 
     /// <summary>How many cards of the rank the whole deck holds.</summary>
     public int Count(string rank) => rank switch

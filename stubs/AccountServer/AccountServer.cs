@@ -55,7 +55,7 @@ public sealed class Accounts(Action<string, string> sms)
     private readonly object _gate = new();
     private readonly Dictionary<string, string> _codes = [];
     private readonly Dictionary<string, int> _users = [];
-    private readonly Dictionary<string, (int User, string Mobile)> _sessions = [];
+    private readonly Dictionary<string, int> _sessions = [];
     private readonly List<PlanOrder> _orders = [];
 
     public static IResult Ok(object? data = null) => Results.Json(new { code = 1, msg = "ok", data });
@@ -79,7 +79,7 @@ public sealed class Accounts(Action<string, string> sms)
             _codes.Remove(mobile);
             if (register) _users[mobile] = _users.Count + 1;
             var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-            _sessions[token] = (_users[mobile], mobile);
+            _sessions[token] = _users[mobile];
             return Ok(new { user_id = _users[mobile], mobile, token });
         }
     }
@@ -94,10 +94,10 @@ public sealed class Accounts(Action<string, string> sms)
     {
         lock (_gate)
         {
-            if (!_sessions.TryGetValue(token, out var session)) return Results.Unauthorized();
+            if (!_sessions.TryGetValue(token, out var user)) return Results.Unauthorized();
             DateTimeOffset? expires = null;
             Plan? plan = null;
-            foreach (var order in _orders.Where(order => order.User == session.User && order.PaidAt is not null).OrderBy(order => order.PaidAt))
+            foreach (var order in _orders.Where(order => order.User == user && order.PaidAt is not null).OrderBy(order => order.PaidAt))
             {
                 var from = expires > order.PaidAt ? expires.Value : order.PaidAt!.Value;
                 (expires, plan) = (from.AddDays(order.Plan.DurationDays), order.Plan);
@@ -111,10 +111,10 @@ public sealed class Accounts(Action<string, string> sms)
     {
         lock (_gate)
         {
-            if (!_sessions.TryGetValue(token, out var session)) return Results.Unauthorized();
+            if (!_sessions.TryGetValue(token, out var user)) return Results.Unauthorized();
             if (Plans.FirstOrDefault(plan => plan.Id == planId) is not { } chosen) return Refused("套餐不存在");
             var id = _orders.Count + 1;
-            _orders.Add(new PlanOrder(id, session.User, chosen, "weixin://wxpay/bizpayurl?pr=" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6))));
+            _orders.Add(new PlanOrder(id, user, chosen, "weixin://wxpay/bizpayurl?pr=" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6))));
             return Ok(new { order_id = id });
         }
     }
@@ -135,9 +135,9 @@ public sealed class Accounts(Action<string, string> sms)
     {
         lock (_gate)
         {
-            if (!_sessions.TryGetValue(token, out var session)) return Results.Unauthorized();
+            if (!_sessions.TryGetValue(token, out var user)) return Results.Unauthorized();
             var order = _orders.ElementAtOrDefault(orderId - 1);
-            return order?.User == session.User ? reply(order) : Refused("订单不存在");
+            return order?.User == user ? reply(order) : Refused("订单不存在");
         }
     }
 }
