@@ -91,10 +91,10 @@ internal static class DuoleRecognition
                     var width = x - left;
                     // Same fit as the played cards, with 80 px for the first face and 26.4 for
                     // each further one. For example, a width of 133 gives (133 - 80) / 26.4 ≈
-                    // 2.01, so rank 3, which expects 132.8.
-                    var rank = BoardRaster.Round((width - 80) / 26.4) + 1;
-                    var fullSpacing = 80 + (rank - 1) * 26.4;
-                    if (rank is < 1 or > 24 || Math.Abs(width - fullSpacing) > 9) continue;
+                    // 2.01, so count 3, which expects 132.8.
+                    var count = BoardRaster.Round((width - 80) / 26.4) + 1;
+                    var expectedWidth = 80 + (count - 1) * 26.4;
+                    if (count is < 1 or > 24 || Math.Abs(width - expectedWidth) > 9) continue;
                     var bodyChecks = 0;
                     var bodyPaper = 0;
                     for (var probe = left + 23; probe < x - 12; probe += 3)
@@ -105,7 +105,7 @@ internal static class DuoleRecognition
                     // If at least a third of the probes five rows higher are paper, this line is
                     // not the top edge of the face.
                     if (bodyPaper * 3 >= bodyChecks) continue;
-                    var savedBorders = true;
+                    var rightBorder = true;
                     foreach (var offset in (ReadOnlySpan<int>)[18, 33, 48])
                     {
                         var paperPixels = 0;
@@ -117,11 +117,11 @@ internal static class DuoleRecognition
                         // the three depths.
                         if (paperPixels < 4)
                         {
-                            savedBorders = false;
+                            rightBorder = false;
                             break;
                         }
                     }
-                    if (!savedBorders) continue;
+                    if (!rightBorder) continue;
                     var exposedRight = 0;
                     var exposedLeft = 0;
                     for (var probeY = y; probeY < y + 48; probeY += 8)
@@ -135,7 +135,7 @@ internal static class DuoleRecognition
                     if (exposedRight > 2 || exposedLeft > 2 ||
                         faces.Any(face => Math.Abs(face.X - left) < 8 && Math.Abs(face.Y - y) < 10))
                         continue;
-                    faces.Add(new ExchangeFace(left, y, rank));
+                    faces.Add(new ExchangeFace(left, y, count));
                 }
             }
         }
@@ -145,37 +145,35 @@ internal static class DuoleRecognition
     private static Reading Read(Layout layout, BoardRaster raster, bool allowsEagle)
     {
         var spans = new List<Span>();
-        var xs = layout.Row;
+        var row = layout.Row;
         var size = layout.Width;
-        for (var y = layout.Start; y < layout.End; y++)
+        for (var x = layout.Start; x < layout.End; x++)
         {
             // A line belongs to a card when three card-top pixels or, failing
             // that, thirteen paper pixels show.
             var corners = 0;
-            for (var probe = xs + 2; probe < xs + 13 && corners < 3; probe++)
+            for (var probe = row + 2; probe < row + 13 && corners < 3; probe++)
             {
-                var pixel = raster[y, probe];
-                if (pixel.CardTop) corners++;
+                if (raster[x, probe].CardTop) corners++;
             }
             if (corners < 3)
             {
-                var backPixels = 0;
+                var paperPixels = 0;
                 // With width 84, the paper probe covers offsets 44..106 (66..160 at width 126).
                 // The arithmetic is integer.
-                for (var probe = xs + (int)(size * 53 / 100);
-                    probe < xs + (int)(size * 128 / 100) && backPixels < 13;
+                for (var probe = row + size * 53 / 100;
+                    probe < row + size * 128 / 100 && paperPixels < 13;
                     probe++)
                 {
-                    var pixel = raster[y, probe];
-                    if (pixel.Paper) backPixels++;
+                    if (raster[x, probe].Paper) paperPixels++;
                 }
-                if (backPixels < 13) continue;
+                if (paperPixels < 13) continue;
             }
             // Lines up to 4 px apart join one span, which bridges small gaps between cards.
-            if (spans.Count > 0 && y - spans[^1].End <= 4)
-                spans[^1] = spans[^1] with { End = y + 1 };
+            if (spans.Count > 0 && x - spans[^1].End <= 4)
+                spans[^1] = spans[^1] with { End = x + 1 };
             else
-                spans.Add(new Span(y, y + 1));
+                spans.Add(new Span(x, x + 1));
         }
 
         var cards = spans.Where(s => layout.Alignment switch
@@ -218,10 +216,10 @@ internal static class DuoleRecognition
     {
         // On right-aligned seats the anchor is taken as the far edge, so the used width is
         // measured from it rather than from the span end.
-        var top = layout.Alignment == Alignment.Right
+        var end = layout.Alignment == Alignment.Right
             ? layout.Anchor
             : span.End;
-        var usedWidth = top - span.Left;
+        var usedWidth = end - span.Left;
         // Count comes from the fitted spread: width + (count - 1) * spacing must match the used
         // width within 9 px. For example, a left seat with used width 163 gives (163 - 84) / 26.4
         // ≈ 2.99, so count 4, which expects 163.2.
@@ -234,18 +232,16 @@ internal static class DuoleRecognition
 
         // The vertical phase of the cards varies by a few pixels; find it at
         // the middle of the far-right card.
-        var rankRow = BoardRaster.Round(last) + layout.Width / 2;
+        var middle = BoardRaster.Round(last) + layout.Width / 2;
         var lift = layout.Row - 7;
         while (lift <= layout.Row + 10)
         {
             var topPaper = 0;
             var bottomPaper = 0;
-            for (var probe = rankRow - 7; probe <= rankRow + 7; probe++)
+            for (var probe = middle - 7; probe <= middle + 7; probe++)
             {
-                var pixel = raster[probe, lift];
-                if (pixel.Paper) topPaper++;
-                pixel = raster[probe, lift + 2];
-                if (pixel.Paper) bottomPaper++;
+                if (raster[probe, lift].Paper) topPaper++;
+                if (raster[probe, lift + 2].Paper) bottomPaper++;
             }
             if (topPaper >= 12 && bottomPaper >= 12) break;
             lift++;
@@ -320,10 +316,10 @@ internal static class DuoleRecognition
         var matched = new HashSet<Seat>();
         foreach (var (seat, x, y) in Badges)
         {
-            var colorAtLeftAndRight = BadgeColumns.Sum(dx =>
+            var finishSamples = BadgeColumns.Sum(dx =>
                 (raster[x + dx, y + 6].FinishBadge ? 1 : 0) +
                 (raster[x + dx, y + 90].FinishBadge ? 1 : 0));
-            if (colorAtLeftAndRight >= 7)
+            if (finishSamples >= 7)
             {
                 matched.Add(seat);
             }
@@ -335,11 +331,11 @@ internal static class DuoleRecognition
         var result = new Dictionary<Seat, int>();
         foreach (var (seat, x, y) in Badges)
         {
-            var innerWhite = BadgeColumns.Sum(dx =>
+            var silverSamples = BadgeColumns.Sum(dx =>
                 (raster[x + dx, y + 5].SilverBadge ? 1 : 0) +
                 (raster[x + dx, y + 8].SilverBadge ? 1 : 0));
             // A seat without a finish badge needs at least 6 of 8 silver samples.
-            if (!matched.Contains(seat) && innerWhite < 6) return null;
+            if (!matched.Contains(seat) && silverSamples < 6) return null;
             var count = RevealedCount(seat, raster);
             // The own seat always counts 0, so it is rejected unless it is among the four finished
             // seats. Any other unfinished seat must show at least one card.
@@ -381,11 +377,11 @@ internal static class DuoleRecognition
             // The pile ends after a gap of 5 offsets without a card edge.
             if (offset - last >= 5) break;
         }
-        var bottom = last - visible + 1;
+        var length = last - visible + 1;
         // Fit: the length is 59 + (cards - 1) * 18.6, within 5. For example, 96 gives 37 / 18.6 ≈
         // 1.99, so 3 cards, which expects 96.2.
-        var cards = BoardRaster.Round((bottom - 59) / 18.6) + 1;
-        return cards is >= 1 and <= 24 && Math.Abs(bottom - 59 - (cards - 1) * 18.6) <= 5
+        var cards = BoardRaster.Round((length - 59) / 18.6) + 1;
+        return cards is >= 1 and <= 24 && Math.Abs(length - 59 - (cards - 1) * 18.6) <= 5
             ? cards
             : null;
     }
@@ -423,8 +419,8 @@ internal static class DuoleRecognition
 
         // Record where each run of ink lines begins, as a fraction of the
         // card width, and count red against black ink.
-        var lettering = new List<double>();
-        var lifetime = -1;
+        var runStarts = new List<double>();
+        var runStart = -1;
         var red = 0;
         var black = 0;
         for (var probeY = top; probeY < lowerHalf; probeY++)
@@ -449,36 +445,36 @@ internal static class DuoleRecognition
             // lasts 3 or more lines.
             if (inkPixels >= 3)
             {
-                lifetime = lifetime < 0 ? probeY : lifetime;
+                runStart = runStart < 0 ? probeY : runStart;
                 continue;
             }
-            if (lifetime >= 0)
+            if (runStart >= 0)
             {
-                if (probeY - lifetime >= 3)
-                    lettering.Add((double)(lifetime - y) / width);
-                lifetime = -1;
+                if (probeY - runStart >= 3)
+                    runStarts.Add((double)(runStart - y) / width);
+                runStart = -1;
             }
         }
         // This closes a run still open at the bottom of the probed area.
-        if (lifetime >= 0 && lowerHalf - lifetime >= 3)
-            lettering.Add((double)(lifetime - y) / width);
+        if (runStart >= 0 && lowerHalf - runStart >= 3)
+            runStarts.Add((double)(runStart - y) / width);
 
-        var recognizedLettering = new Lettering(raster, lettering, columnEnd, raster.SmallSource);
+        var lettering = new Lettering(raster, runStarts, columnEnd, raster.SmallSource);
         // The joker checks run only when one ink colour is more than twice the other. A mixed card
         // goes straight to glyph matching.
         if (red > black * 2)
         {
-            if (recognizedLettering.LettingNear(0.665, 0.036) &&
-                (recognizedLettering.LettingNear(0.205) &&
-                    recognizedLettering.LettingNear(0.355) ||
-                    recognizedLettering.LettingNear(0.060, 0.055) &&
-                    recognizedLettering.LettingNear(0.515) &&
-                    (recognizedLettering.LettingNear(0.205) ||
-                        recognizedLettering.LettingNear(0.355))))
+            if (lettering.StartsNear(0.665, 0.036) &&
+                (lettering.StartsNear(0.205) &&
+                    lettering.StartsNear(0.355) ||
+                    lettering.StartsNear(0.060, 0.055) &&
+                    lettering.StartsNear(0.515) &&
+                    (lettering.StartsNear(0.205) ||
+                        lettering.StartsNear(0.355))))
                 return "大王";
-            if (recognizedLettering.LettingNear(0.13, 0.027) &&
-                recognizedLettering.LettingNear(0.20, 0.027) &&
-                recognizedLettering.LettingNear(0.36, 0.025))
+            if (lettering.StartsNear(0.13, 0.027) &&
+                lettering.StartsNear(0.20, 0.027) &&
+                lettering.StartsNear(0.36, 0.025))
             {
                 var column = x + BoardRaster.Round(width * 0.11);
                 if (new[] { 52, 56, 60, 64 }.Count(dy =>
@@ -489,11 +485,11 @@ internal static class DuoleRecognition
         else if (black > red * 2)
         {
             var header =
-                recognizedLettering.LettingNear(0.429, 0.025) ||
-                recognizedLettering.LettingNear(0.393, 0.024) &&
-                    recognizedLettering.LettingNear(0.55, 0.037) &&
-                    recognizedLettering.LettingNear(0.68, 0.037);
-            var upperSky = 0;
+                lettering.StartsNear(0.429, 0.025) ||
+                lettering.StartsNear(0.393, 0.024) &&
+                    lettering.StartsNear(0.55, 0.037) &&
+                    lettering.StartsNear(0.68, 0.037);
+            var inkColumns = 0;
             for (var probeX = left; probeX < bodyRight; probeX++)
             {
                 var pixels = 0;
@@ -501,19 +497,19 @@ internal static class DuoleRecognition
                     probeY < y + (int)(width * 0.17) && pixels < 2;
                     probeY++)
                     if (raster[probeX, probeY].BlackInk(140)) pixels++;
-                if (pixels >= 2) upperSky++;
+                if (pixels >= 2) inkColumns++;
             }
-            if (recognizedLettering.LettingNear(0.215, 0.031) && header &&
-                upperSky >= 1 && upperSky <= (int)(width * 0.10))
+            if (lettering.StartsNear(0.215, 0.031) && header &&
+                inkColumns >= 1 && inkColumns <= (int)(width * 0.10))
                 return "小王";
-            if (recognizedLettering.LettingNear(0.268, 0.038) &&
+            if (lettering.StartsNear(0.268, 0.038) &&
                 SmallJokerPrefix(raster, x, y, width))
                 return "小王";
         }
 
         var small = raster.SmallSource;
         bool Ink(Pixel p) => small ? p.RedInk(158) || p.BlackInk(158) : p.Ink;
-        var glyph = recognizedLettering.Glyph(
+        var glyph = lettering.Glyph(
             top,
             backgroundBottom,
             left,
@@ -521,11 +517,11 @@ internal static class DuoleRecognition
         if (glyph is not null) return glyph;
 
         // For small sources, the stricter 158 thresholds are tried first, then plain ink.
-        if (small && recognizedLettering.Glyph(
+        if (small && lettering.Glyph(
                 top,
                 backgroundBottom,
                 left,
-                p => p.Ink) is { } exactPrefix) return exactPrefix;
+                p => p.Ink) is { } plainGlyph) return plainGlyph;
 
         // Fall back to a single ink colour when one clearly dominates.
         var mid = x + 6;
@@ -541,13 +537,13 @@ internal static class DuoleRecognition
             }
         // The fallback needs one colour to outnumber the other four to one, or it gives no rank.
         if (redPixels > blackPixels * 4)
-            return recognizedLettering.Glyph(
+            return lettering.Glyph(
                 top,
                 upperHalf,
                 mid,
                 p => p.RedInk(small ? 158 : 120));
         if (blackPixels <= redPixels * 4) return null;
-        return recognizedLettering.Glyph(
+        return lettering.Glyph(
             top,
             upperHalf,
             mid,
@@ -600,21 +596,21 @@ internal static class DuoleRecognition
 
     private sealed class Lettering
     {
-        public Lettering(BoardRaster raster, List<double> letting, int columnEnd, bool small)
+        public Lettering(BoardRaster raster, List<double> runStarts, int columnEnd, bool small)
         {
             this.raster = raster;
-            this.letting = letting;
+            this.runStarts = runStarts;
             this.columnEnd = columnEnd;
             this.small = small;
         }
 
         private readonly BoardRaster raster;
-        private readonly List<double> letting;
+        private readonly List<double> runStarts;
         private readonly int columnEnd;
         private readonly bool small;
 
-        public bool LettingNear(double near, double tolerance = 0.036) =>
-            letting.Any(value => Math.Abs(value - near) <= tolerance);
+        public bool StartsNear(double near, double tolerance = 0.036) =>
+            runStarts.Any(value => Math.Abs(value - near) <= tolerance);
 
         public string? Glyph(int ys, int ye, int xs, Func<Pixel, bool> ink)
         {
