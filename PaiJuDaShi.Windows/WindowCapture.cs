@@ -156,9 +156,8 @@ internal sealed class WindowCapture : IDisposable
             description.CPUAccessFlags = CpuAccessFlags.Read; description.MiscFlags = ResourceOptionFlags.None;
             _staging = _native.CreateTexture2D(description);
         }
-        var context = _context;
-        context.CopyResource(_staging, texture);
-        context.Map(_staging, 0, MapMode.Read, MapFlags.None, out var mapped).CheckError();
+        _context.CopyResource(_staging, texture);
+        _context.Map(_staging, 0, MapMode.Read, MapFlags.None, out var mapped).CheckError();
         try {
             var (x, y, width, height) = NativeWindows.FrameClient(_source.Handle, _size.Width, _size.Height);
             // The returned frame wraps _pixels itself, so each copy overwrites the previous
@@ -171,7 +170,7 @@ internal sealed class WindowCapture : IDisposable
             for (var row = 0; row < height; row++)
                 new ReadOnlySpan<int>(source + row * (nint)mapped.RowPitch, width).CopyTo(_pixels.AsSpan(row * width, width));
             return new(width, height, _pixels);
-        } finally { context.Unmap(_staging, 0); }
+        } finally { _context.Unmap(_staging, 0); }
     }
 
     private void ItemClosed(GraphicsCaptureItem sender, object args) {
