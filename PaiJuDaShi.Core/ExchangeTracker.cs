@@ -1,10 +1,9 @@
 namespace PaiJuDaShi.Core;
 
 /// <summary>
-/// Interprets draw, discard, and label transfers without needing the game's internal
-/// animation state. School banners occupy their original screen locations, moving borders
-/// occupy deterministic topological paths, and a transfer is accepted only after its border
-/// has physically arrived.
+/// Reads exchanges from the card faces that fly between seats while the opening banner shows.
+/// Each route between two seats is a straight line, and a transfer is accepted only after its
+/// face has arrived.
 /// </summary>
 internal sealed class ExchangeTracker
 {
@@ -96,10 +95,7 @@ internal sealed class ExchangeTracker
             flight.Progress = sample.Progress;
             flight.Time = time;
             flight.Samples++;
-            // A finishing straight line must stay on a finishing straight line for several
-            // observations and then straddle the slot it claims to occupy. This rejects
-            // ordinary perspective curves passing near corners without weakening the
-            // deterministic route model.
+            // A face has arrived below y 570 on a route to Own, or at 92% of any other route.
             bool arrived = route.To == Seat.Own ? sample.Face.Y >= 570 : sample.Progress >= .92;
             // At least four sightings and 0.24 of travel, so a face resting near a destination is
             // not taken for a move.

@@ -12,9 +12,9 @@ internal sealed class PlayTracker
     private readonly Dictionary<Seat, SeatState> _states = new();
     private double _lastFrame = double.NegativeInfinity;
 
-    /// <summary>Advance the verdicts by one capture. Frames that do not move the
-    /// clock forward leave the verdicts unchanged: several recitations of one
-    /// moment cannot speak as several plays.</summary>
+    /// <summary>Reads the seats of one capture. Frames that do not move the
+    /// clock forward are ignored, so repeats of one moment cannot count as
+    /// several plays.</summary>
     public List<Play> Read(IReadOnlyDictionary<Seat, Reading>? readings, double time)
     {
         // Equal times are dropped too; the first frame always passes against negative infinity.

@@ -1,10 +1,10 @@
 namespace PaiJuDaShi.Core;
 
 /// <summary>
-/// What the reader made of a seat's face, as a <see cref="ReadingKind"/>, with the tiles read from it.
+/// What the reader made of a seat's face, as a <see cref="ReadingKind"/>, with the ranks read from it.
 /// </summary>
 /// <param name="Kind">What the reader made of the face.</param>
-/// <param name="Ranks">The tiles read from it, if any.</param>
+/// <param name="Ranks">The ranks read from it, if any.</param>
 internal sealed record Reading(ReadingKind Kind, IReadOnlyList<string>? Ranks = null) {
     /// <summary>
     /// These shared instances leave Ranks null. Records compare by value, so a new Reading of the
@@ -13,14 +13,14 @@ internal sealed record Reading(ReadingKind Kind, IReadOnlyList<string>? Ranks = 
     /// </summary>
     public static Reading Empty { get; } = new Reading(ReadingKind.Empty);
     /// <summary>
-    /// Holds no tiles, like the other shared readings.
+    /// Holds no ranks, like the other shared readings.
     /// </summary>
     public static Reading Unreadable { get; } = new Reading(ReadingKind.Unreadable);
     public static Reading AwaitingOwnPlay { get; } = new Reading(ReadingKind.AwaitingOwnPlay);
 }
 
 /// <summary>
-/// One face the exchange direction is read off: its coordinates and the count of tiles it showed.
+/// One face the exchange direction is read off: its coordinates and the count of cards it showed.
 /// </summary>
 internal readonly record struct ExchangeFace(double X, double Y, int Count);
 
