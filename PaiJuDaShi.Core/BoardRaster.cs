@@ -72,7 +72,8 @@ internal readonly record struct Pixel(int Bgra)
     public int B => Bgra & 0xFF;
 
     private int Min => Math.Min(R, Math.Min(G, B));
-    private int Spread => Math.Max(R, Math.Max(G, B)) - Min;
+    private int Max => Math.Max(R, Math.Max(G, B));
+    private int Spread => Max - Min;
 
     /// <summary>The white of a card's face.</summary>
     public bool Paper => Min >= 225 && Spread <= 25;
@@ -87,12 +88,12 @@ internal readonly record struct Pixel(int Bgra)
     /// <summary>The orange badge of a seat that has played out.</summary>
     public bool FinishBadge => R > 190 && G is >= 50 and <= 140 && B < 80;
     /// <summary>The silver badge of a seat still holding cards.</summary>
-    public bool SilverBadge => Min >= 160 && Math.Max(R, Math.Max(G, B)) <= 215 && B >= R && Spread <= 30;
+    public bool SilverBadge => Min >= 160 && Max <= 215 && B >= R && Spread <= 30;
     /// <summary>Anything printed on a card's face.</summary>
     public bool Ink => Min < 170;
 
     public bool RedInk(int threshold) => R > 150 && G < threshold && B < threshold;
-    public bool BlackInk(int threshold) => Math.Max(R, Math.Max(G, B)) < threshold;
+    public bool BlackInk(int threshold) => Max < threshold;
 
     /// <summary>The table's green felt, also when dimmed.</summary>
     public bool Felt => G > R + 25 && G > B + 10;
