@@ -54,7 +54,7 @@ internal partial class MainWindow
             return await call(CancellationToken.None);
         } catch (AccountApiException e) {
             Status.Text = e.Message;
-            if (e.Unauthorized) { _store.Set(null); ShowAccount(); _membership = null; MembershipText.Text = ""; }
+            if (e.Unauthorized) ForgetSession();
         } catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException) {
             Status.Text = "服务暂不可用，请稍后重试";
         }
@@ -79,9 +79,14 @@ internal partial class MainWindow
     private async void LogoutClick(object sender, RoutedEventArgs e) {
         if (_store.Current is { } session) await Call(async token => { await _client.LogoutAsync(session, token); return true; });
         // Signing out here holds even when the service could not be told.
+        ForgetSession();
+    }
+
+    private void ForgetSession() {
         _store.Set(null);
         ShowAccount();
-        await LoadMembershipAsync();
+        _membership = null;
+        MembershipText.Text = "";
     }
 
     private async Task LoadMembershipAsync() {
